@@ -203,13 +203,13 @@ namespace DynamicBundleList
             Console.WriteLine("Printing CSVs");
             //To file
             //Print to csv
-            string csvFolder = writeTo + "\\CSVCodes";
-            string title = "\\DynamicBundleCodes.csv";
+            string csvFolder = Path.Combine(writeTo, "CSVCodes");
+            string title = "DynamicBundleCodes.csv";
             string headers = "PackageName,LastUpdated,Notes";
             PrintFinalCSV(csvFolder, title, headers, finalBundleCodes);
 
-            csvFolder = writeTo + "\\CSVCodes";
-            title = "\\ExcpetionCodes.csv";
+            csvFolder = Path.Combine(writeTo, "CSVCodes");
+            title = "ExcpetionCodes.csv";
             PrintFinalCSV(csvFolder, title, "",exceptionList);
 
 
@@ -223,7 +223,7 @@ namespace DynamicBundleList
                 System.IO.Directory.CreateDirectory(writeTo);
             }
 
-            string fileName = writeTo + title;
+            string fileName = Path.Combine(writeTo, title);
 
             //CSV
             //PackageName,LastUpdated,Notes
@@ -319,8 +319,8 @@ namespace DynamicBundleList
                 }
             }
 
-            Console.WriteLine(latestDateTimeOfFormsInPackage.ToLongString());
-            return latestDateTimeOfFormsInPackage.ToLongString();
+            Console.WriteLine(latestDateTimeOfFormsInPackage.ToString());
+            return latestDateTimeOfFormsInPackage.ToString();
         }
     }
 }
