@@ -6,17 +6,24 @@ using Xunit;
 namespace DynamicBundleList.Tests
 {
     /// <summary>Starts the built program on a server file written here, with standard input closed.</summary>
-    public class ProgramTests
+    public class ProgramTests : IDisposable
     {
         static readonly string ProjectFolder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../DynamicBundleList"));
         static readonly string CsvFolder = Path.Combine(ProjectFolder, "CSVCodes");
 
-        static string Run(string serverJson)
+        // The program appends to its CSVs: each test starts and ends with no CSV folder
+        public ProgramTests() => Dispose();
+
+        public void Dispose()
         {
             if (Directory.Exists(CsvFolder))
             {
                 Directory.Delete(CsvFolder, true);
             }
+        }
+
+        static string Run(string serverJson)
+        {
             string serverFile = Path.GetTempFileName();
             File.WriteAllText(serverFile, serverJson);
             var start = new ProcessStartInfo("dotnet", Path.Combine(ProjectFolder, "bin/Debug/DynamicBundleList.dll"))
@@ -29,6 +36,7 @@ namespace DynamicBundleList.Tests
             program.StandardInput.Close();
             string output = program.StandardOutput.ReadToEnd();
             Assert.True(program.WaitForExit(60000), output);
+            Assert.Equal(0, program.ExitCode);
             File.Delete(serverFile);
             return output;
         }
