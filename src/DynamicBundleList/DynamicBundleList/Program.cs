@@ -31,7 +31,7 @@ namespace DynamicBundleList
                     return;
                 }
 
-                ILookupBundleManager(ss);
+                MakeBundleCodes(ss);
             }
 
         }
@@ -50,7 +50,7 @@ namespace DynamicBundleList
         /// Will make all bundle codes for states based on title codes and input titles
         /// </summary>
         /// <param name="ss"></param>
-        static void ILookupBundleManager(SelectServer ss)
+        static void MakeBundleCodes(SelectServer ss)
         {
 
             //Create object to push lookup table information
