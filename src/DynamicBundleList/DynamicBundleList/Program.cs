@@ -89,7 +89,7 @@ namespace DynamicBundleList
             columnCounter = 0;
 
             int stateCodePosition = 0; //State (one per state, all other states)
-            int lookupCodeDefinition = 0; //Part A(N)
+            int lookupCodePosition = 0; //Part A(N)
             int filterPosition = 0; //filter (contains filter string that reflects if the part A(N) is for a specific state or if its for all other states)
             foreach (ILookupColumn column in lookupListWAEQ.Columns)
             {
@@ -99,7 +99,7 @@ namespace DynamicBundleList
                 }
                 if (column.Name == "Lookup Code")
                 {
-                    lookupCodeDefinition += columnCounter;
+                    lookupCodePosition += columnCounter;
                 }
                 if (column.Name == "Profile")
                 {
@@ -137,9 +137,9 @@ namespace DynamicBundleList
                 var waxLookupCode = waxEntry.Key.ToString();
 
                 //Title company lookup codes
-                string[] tcCodesEnum = waxEntry.Value.ToString().Split(new char[] { ',' });
+                string[] tcCodes = waxEntry.Value.ToString().Split(new char[] { ',' });
 
-                foreach (string tcCode in tcCodesEnum)
+                foreach (string tcCode in tcCodes)
                 {
                     //Loop all rows in lookup table from 
                     //the title company table
@@ -157,15 +157,15 @@ namespace DynamicBundleList
 
                             //Get the Lookupcode of the 'tcRow' (current row)
                             //and compare it with 'tcCode' (currently being tested)
-                            string tcLookupCCode = tcRow[lookupCodeDefinition].ToString();
-                            if (tcCode.Replace(" ", "") == tcLookupCCode.Replace(" ", ""))
+                            string tcLookupCode = tcRow[lookupCodePosition].ToString();
+                            if (tcCode.Replace(" ", "") == tcLookupCode.Replace(" ", ""))
                             {
 
                                 //When found, select the state code of that row
-                                ILookupValue waeqCode = tcRow[stateCodePosition];
+                                ILookupValue stateCode = tcRow[stateCodePosition];
 
                                 //Bundle code is the waxTCodeMap key followed by the state code
-                                foundCode = waxLookupCode + waeqCode;
+                                foundCode = waxLookupCode + stateCode;
 
                                 break;
                             }
