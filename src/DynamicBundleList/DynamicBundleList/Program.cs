@@ -208,7 +208,6 @@ namespace DynamicBundleList
             string headers = "PackageName,LastUpdated,Notes";
             PrintFinalCSV(csvFolder, title, headers, finalBundleCodes);
 
-            csvFolder = Path.Combine(writeTo, "CSVCodes");
             title = "ExcpetionCodes.csv";
             PrintFinalCSV(csvFolder, title, "",exceptionList);
 
@@ -217,10 +216,9 @@ namespace DynamicBundleList
 
         static void PrintFinalCSV(string writeTo, string title, string headers, List<string> FinalBundleCodesList)
         {
-            bool directoryExists = System.IO.Directory.Exists(writeTo);
-            if (!directoryExists)
+            if (!Directory.Exists(writeTo))
             {
-                System.IO.Directory.CreateDirectory(writeTo);
+                Directory.CreateDirectory(writeTo);
             }
 
             string fileName = Path.Combine(writeTo, title);
